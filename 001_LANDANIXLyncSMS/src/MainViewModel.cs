@@ -118,6 +118,9 @@ namespace LANDANIX.LyncSMS
                     case "ServiceUrl":
                         Settings.ServiceUrl = item.Value;
                         break;
+                    case "ServiceMethod":
+                        Settings.ServiceMethod = item.Value;
+                        break;
                     case "ServiceMessageParamName":
                         Settings.ServiceMessageParamName = item.Value;
                         break;
@@ -131,7 +134,7 @@ namespace LANDANIX.LyncSMS
                         var restMethodStr = item.Value;
                         HttpMethod httpMethod;
                         // An unparsable method gives the enum default; SendRequest refuses
-                        // HttpMethod.None for REST sends.
+                        // HttpMethod.Undefined for REST sends.
                         Enum.TryParse(restMethodStr, out httpMethod);
                         Settings.RestMethod = httpMethod;
                         break;
@@ -213,7 +216,7 @@ namespace LANDANIX.LyncSMS
                             ManualResetEvent.Set();
 
                             response.IsError = !s;
-                            response.Message = Settings.SuccessMessage;
+                            response.Message = s ? Settings.SuccessMessage : args;
                         };
 
                         webService.Params.Add(Settings.ServicePhonesParamName, PhoneNumbers);
@@ -319,7 +322,7 @@ namespace LANDANIX.LyncSMS
 
                 case WebRequestType.Rest:
                     //Exeptions
-                    if (string.IsNullOrEmpty(Settings.RestUrl) || !Settings.RestUrl.Contains("{0}") || !Settings.RestUrl.Contains("{1}") || Settings.RestMethod == HttpMethod.None)
+                    if (string.IsNullOrEmpty(Settings.RestUrl) || !Settings.RestUrl.Contains("{0}") || !Settings.RestUrl.Contains("{1}") || Settings.RestMethod == HttpMethod.Undefined)
                     {
                         DisplayMessage("Cannot send SMS, 'RestUrl' cannot be empty and most contains {0} {1} parameter holders, and 'RestMethod' can be 'POST' or 'GET'");
                         return;
@@ -346,19 +349,18 @@ namespace LANDANIX.LyncSMS
             // floor(length / max) + 1. With max 70: length 0 gives 1, 69 gives 1, 70 gives 2, 140
             // gives 3.
             double messagesPerSmsMessage = Math.Ceiling((double)(length / Settings.MaxSmsChars)) + 1;
-            double currentPosition = (length % (messagesPerSmsMessage * Settings.MaxSmsChars));
-            // A remainder of 0 means the text fills the current parts exactly, so the position is
-            // moved to the end of the last part.
-            if (currentPosition == 0) currentPosition = messagesPerSmsMessage * Settings.MaxSmsChars;
-            double rest = (messagesPerSmsMessage * Settings.MaxSmsChars) - currentPosition;
+            double currentPosition = (length % Settings.MaxSmsChars);
+            // A remainder of 0 means the text fills its last part exactly, so the position is
+            // moved to the end of that part.
+            if (currentPosition == 0) currentPosition = Settings.MaxSmsChars;
+            double rest = Settings.MaxSmsChars - currentPosition;
 
             // An empty message gives 70/1 with max 70, a full counter for one part.
             if (messagesPerSmsMessage == 1 && rest == 0)
                 rest = Settings.MaxSmsChars;
 
-            // The formula overcounts by one part on exact multiples: 70 chars first gives rest 70
-            // over 2 parts, which rest 0 would otherwise flag. Note that 70 chars actually shows
-            // 70/2, since rest is not 0 there.
+            // The part count is one too many on exact multiples: 70 chars gives rest 0 over 2
+            // parts, shown as 0/1, and 140 chars as 0/2.
             if (messagesPerSmsMessage > 1 && rest == 0)
                 messagesPerSmsMessage--;
 

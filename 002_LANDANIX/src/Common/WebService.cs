@@ -1,7 +1,11 @@
 using System;
 using System.Net;
 using System.Collections.Generic;
+#if SILVERLIGHT
 using System.Windows.Browser;
+#else
+using System.Web;
+#endif
 
 namespace LANDANIX.Common
 {

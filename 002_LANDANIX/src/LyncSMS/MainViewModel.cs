@@ -93,6 +93,9 @@ namespace LANDANIX.LyncSMS
                     case "ServiceUrl":
                         Settings.ServiceUrl = setting.Value;
                         break;
+                    case "ServiceMethod":
+                        Settings.ServiceMethod = setting.Value;
+                        break;
                     case "ServiceMessageParamName":
                         Settings.ServiceMessageParamName = setting.Value;
                         break;
@@ -112,9 +115,8 @@ namespace LANDANIX.LyncSMS
                         break;
                     case "MaxSmsChars":
                         var maxSmsChars = 70;
-                        // TryParse sets the out value to 0 on failure, so the 70 is lost and a bad
-                        // value gives MaxSmsChars 0.
-                        int.TryParse(setting.Value, out maxSmsChars);
+                        // TryParse sets the out value to 0 on failure, so 70 is restored explicitly.
+                        if (!int.TryParse(setting.Value, out maxSmsChars)) maxSmsChars = 70;
                         Settings.MaxSmsChars = maxSmsChars;
                         break;
                     case "RTL":
@@ -168,7 +170,7 @@ namespace LANDANIX.LyncSMS
                                 // may resume while they are still being filled.
                                 ManualResetEvent.Set();
                                 response.IsError = !s;
-                                response.Message = Settings.SuccessMessage;
+                                response.Message = s ? Settings.SuccessMessage : args;
                             };
                             service.Params.Add(Settings.ServicePhonesParamName, PhoneNumbers);
                             service.Params.Add(Settings.ServiceMessageParamName, SmsMessage);
@@ -297,11 +299,11 @@ namespace LANDANIX.LyncSMS
         {
             var strlenth = SmsMessage.Length;
             double ColorC = Math.Ceiling((double)(strlenth / Settings.MaxSmsChars)) + 1;
-            var tailing = strlenth % (ColorC * Settings.MaxSmsChars);
+            var tailing = strlenth % Settings.MaxSmsChars;
             if (tailing == 0)
-                tailing = ColorC * Settings.MaxSmsChars;
+                tailing = Settings.MaxSmsChars;
 
-            double leftChar = (ColorC * Settings.MaxSmsChars) - tailing;
+            double leftChar = Settings.MaxSmsChars - tailing;
             if (ColorC == 1 && leftChar == 0)
                 leftChar = Settings.MaxSmsChars;
             if (ColorC > 1 && leftChar == 0)

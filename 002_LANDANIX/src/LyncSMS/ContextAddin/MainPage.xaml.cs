@@ -41,7 +41,7 @@ namespace LANDANIX.LyncSMS.ContextAddin
 
             try
             {
-                _conversation = LyncClient.GetHostingConversation();
+                _conversation = (Conversation)LyncClient.GetHostingConversation();
                 // With no hosting conversation the page stays usable for manual entry and search;
                 // only the prefill is skipped.
                 if (_conversation == null) return;
