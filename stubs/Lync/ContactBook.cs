@@ -1,5 +1,6 @@
 // Stand-in for the Lync 2013 SDK: the contacts that the Lync client would know, read from
-// contacts.txt beside this assembly, one endpoint a line: sip uri;display name;endpoint type;number.
+// contacts.txt beside this assembly, one endpoint a line: sip uri;display name;endpoint type;number
+// (other lines, such as the comment at its top, are passed over).
 using System;
 using System.Collections.Generic;
 using System.IO;
