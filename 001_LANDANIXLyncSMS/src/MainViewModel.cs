@@ -207,16 +207,16 @@ namespace LANDANIX.LyncSMS
                     {
 
                         WebService webService = new WebService(Settings.ServiceUrl, Settings.ServiceMethod);
-                        // The callback sets the event before it writes the response, so the
-                        // waiting thread can store e.Result before IsError and Message are filled
+                        // The callback writes the response before it sets the event, so the
+                        // waiting thread stores e.Result only once IsError and Message are filled
                         // in.
                         webService.ServiceResponseEvent += (s, args) =>
                         {
-                            //Signal Thread to End
-                            ManualResetEvent.Set();
-
                             response.IsError = !s;
                             response.Message = s ? Settings.SuccessMessage : args;
+
+                            //Signal Thread to End
+                            ManualResetEvent.Set();
                         };
 
                         webService.Params.Add(Settings.ServicePhonesParamName, PhoneNumbers);
@@ -244,29 +244,36 @@ namespace LANDANIX.LyncSMS
                 case WebRequestType.Rest:
                     try
                     {
-                        Uri uri = new Uri(String.Format(Settings.RestUrl, PhoneNumbers, SmsMessage));
+                        Uri uri = new Uri(String.Format(Settings.RestUrl, Uri.EscapeDataString(PhoneNumbers), Uri.EscapeDataString(SmsMessage)));
 
                         var webClient = new System.Net.WebClient();
-                        // OpenReadAsync always issues a GET, so RestMethod does not affect the
-                        // request sent here.
+                        // OpenReadAsync issues a GET; a POST goes through UploadStringAsync with an
+                        // empty body, and both end in the same callback.
                         webClient.Headers["Content-Type"] = "text/plain;charset=utf-8";
-                        webClient.OpenReadCompleted += (o, a) =>
+                        AsyncCompletedEventHandler completed = (o, a) =>
                         {
-                            //Signal Thread to End
-                            ManualResetEvent.Set();
                             if (a.Error != null)
                             {
                                 response.IsError = true;
                                 response.Message = a.Error.Message;
-                                return;
                             }
-                            // IsError keeps its default value on success. The response stream is
-                            // never read or closed.
-                            response.Message = Settings.SuccessMessage;
+                            // IsError keeps its default value on success.
+                            else response.Message = Settings.SuccessMessage;
+
+                            //Signal Thread to End
+                            ManualResetEvent.Set();
                         };
+                        webClient.OpenReadCompleted += (o, a) =>
+                        {
+                            // The response stream is not read, only closed.
+                            if (a.Error == null) a.Result.Close();
+                            completed(o, a);
+                        };
+                        webClient.UploadStringCompleted += completed.Invoke;
                         // Blocking the worker until the callback fires keeps e.Result from being
                         // set before the outcome is known.
-                        webClient.OpenReadAsync(uri);
+                        if (Settings.RestMethod == HttpMethod.POST) webClient.UploadStringAsync(uri, "POST", string.Empty);
+                        else webClient.OpenReadAsync(uri);
 
                         //Thread Locking
                         ManualResetEvent.WaitOne();
@@ -377,11 +384,10 @@ namespace LANDANIX.LyncSMS
             //straigt numbers no spaces or no brackets
             number = Regex.Replace(number, @"[\D]", string.Empty).Trim();
 
-            // Contains is a substring test, so a number already embedded in a longer one is
-            // treated as present and skipped.
+            // Only a whole ';'-separated entry counts as present, not a part of a longer number.
             if (string.IsNullOrEmpty(PhoneNumbers))
                 PhoneNumbers = number;
-            else if (!PhoneNumbers.Contains(number))
+            else if (!PhoneNumbers.Split(';').Any(p => p.Trim() == number))
             {
                 // Numbers are joined with ';', and a trailing ';' typed by the user is reused
                 // rather than doubled.
@@ -426,11 +432,9 @@ namespace LANDANIX.LyncSMS
         {
 
             if (string.IsNullOrEmpty(PhoneNumbers) || !PhoneNumbers.Contains(number)) return;
-            var frmt = $@"{number};";
-            // Removes the "number;" form when present, otherwise the bare number; the substring
-            // match can also cut a number out of the middle of a longer one.
-            if (PhoneNumbers.Contains(frmt)) PhoneNumbers = PhoneNumbers.Replace(frmt, string.Empty);
-            else PhoneNumbers = PhoneNumbers.Replace(number, string.Empty);
+            // Removes only whole ';'-separated entries equal to the number, never part of a
+            // longer one.
+            PhoneNumbers = string.Join(";", PhoneNumbers.Split(';').Where(p => p.Trim() != number));
         }
 
         /// <summary>

@@ -166,11 +166,11 @@ namespace LANDANIX.LyncSMS
                             var service = new WebService(Settings.ServiceUrl, Settings.ServiceMethod);
                             service.ServiceResponseEvent += (s, args) =>
                             {
-                                // Set is called before the response fields are written; the worker
-                                // may resume while they are still being filled.
-                                ManualResetEvent.Set();
                                 response.IsError = !s;
                                 response.Message = s ? Settings.SuccessMessage : args;
+                                // Set only once the response fields are written, so the worker
+                                // resumes with them filled.
+                                ManualResetEvent.Set();
                             };
                             service.Params.Add(Settings.ServicePhonesParamName, PhoneNumbers);
                             service.Params.Add(Settings.ServiceMessageParamName, SmsMessage);
@@ -196,14 +196,13 @@ namespace LANDANIX.LyncSMS
                         try
                         {
                             // RestUrl is a format string: {0} takes the phone list and {1} the
-                            // message. Both are inserted without URL encoding.
-                            var restUri = new Uri(string.Format(Settings.RestUrl, PhoneNumbers, SmsMessage));
+                            // message. Both are URL-encoded.
+                            var restUri = new Uri(string.Format(Settings.RestUrl, Uri.EscapeDataString(PhoneNumbers), Uri.EscapeDataString(SmsMessage)));
 
                             var client = new WebClient();
                             client.Headers["Content-Type"] = "text/plain;charset=utf-8";
-                            client.OpenReadCompleted += (o, a) =>
+                            AsyncCompletedEventHandler completed = (o, a) =>
                             {
-                                ManualResetEvent.Set();
                                 if (a.Error != null)
                                 {
                                     response.IsError = true;
@@ -211,10 +210,19 @@ namespace LANDANIX.LyncSMS
                                 }
                                 else
                                     response.Message = Settings.SuccessMessage;
+                                ManualResetEvent.Set();
                             };
-                            // OpenReadAsync always issues a GET; RestMethod is only checked to be
-                            // defined.
-                            client.OpenReadAsync(restUri);
+                            client.OpenReadCompleted += (o, a) =>
+                            {
+                                // The response stream is not read, only closed.
+                                if (a.Error == null) a.Result.Close();
+                                completed(o, a);
+                            };
+                            client.UploadStringCompleted += completed.Invoke;
+                            // OpenReadAsync issues a GET; a POST goes through UploadStringAsync
+                            // with an empty body.
+                            if (Settings.RestMethod == HttpMethod.POST) client.UploadStringAsync(restUri, "POST", string.Empty);
+                            else client.OpenReadAsync(restUri);
                             ManualResetEvent.WaitOne();
                         }
                         catch (Exception ex)
@@ -317,7 +325,8 @@ namespace LANDANIX.LyncSMS
             number = Regex.Replace(number, @"[\D]", string.Empty).Trim();
             if (string.IsNullOrEmpty(PhoneNumbers))
                 PhoneNumbers = number;
-            else if (!PhoneNumbers.Contains(number))
+            // Only a whole ';'-separated entry counts as present, not a part of a longer number.
+            else if (!PhoneNumbers.Split(';').Any(p => p.Trim() == number))
             {
                 // Numbers are ';'-separated; no second ';' is added when the list already ends
                 // with one.
@@ -352,20 +361,14 @@ namespace LANDANIX.LyncSMS
 
 
         /// <summary>
-        /// Removes "number;" when present, else the bare number, which may leave a trailing ';'.
-        /// Like Contains, Replace also matches inside longer numbers.
+        /// Removes the ';'-separated entries equal to the number, never part of a longer number.
         /// </summary>
         public void RemoveContact(string number)
         {
             if (string.IsNullOrEmpty(PhoneNumbers)) return;
             if (!PhoneNumbers.Contains(number)) return;
 
-            var query = string.Format("{0};", number);
-
-            if (PhoneNumbers.Contains(query))
-                PhoneNumbers = PhoneNumbers.Replace(query, string.Empty);
-            else
-                PhoneNumbers = PhoneNumbers.Replace(number, string.Empty);
+            PhoneNumbers = string.Join(";", PhoneNumbers.Split(';').Where(p => p.Trim() != number).ToArray());
         }
         #endregion
 
