@@ -84,11 +84,11 @@ namespace LANDANIX.LyncSMS
                         Settings.Busy = setting.Value;
                         break;
                     case "WebRequestType":
-                        WebRequestType @enum;
+                        WebRequestType webRequestType;
                         // An unknown value leaves the enum at its default, which SendRequest then
                         // reports as a bad WebRequestType.
-                        Enum.TryParse(setting.Value, out @enum);
-                        Settings.WebRequestType = @enum;
+                        Enum.TryParse(setting.Value, out webRequestType);
+                        Settings.WebRequestType = webRequestType;
                         break;
                     case "ServiceUrl":
                         Settings.ServiceUrl = setting.Value;
@@ -106,11 +106,10 @@ namespace LANDANIX.LyncSMS
                         Settings.RestUrl = setting.Value;
                         break;
                     case "RestMethod":
-                        var option = setting.Value;
                         HttpMethod method;
                         // An unparsed value leaves the default, which SendRequest rejects when it
                         // is HttpMethod.Undefined.
-                        Enum.TryParse(option, out method);
+                        Enum.TryParse(setting.Value, out method);
                         Settings.RestMethod = method;
                         break;
                     case "MaxSmsChars":
@@ -120,9 +119,9 @@ namespace LANDANIX.LyncSMS
                         Settings.MaxSmsChars = maxSmsChars;
                         break;
                     case "RTL":
-                        var RTL = false;
-                        bool.TryParse(setting.Value, out RTL);
-                        Settings.RTL = RTL;
+                        var rtl = false;
+                        bool.TryParse(setting.Value, out rtl);
+                        Settings.RTL = rtl;
                         break;
                 }
         }
@@ -299,24 +298,24 @@ namespace LANDANIX.LyncSMS
         }
 
         /// <summary>
-        /// Builds "remaining/messages". strlenth / MaxSmsChars is integer division, so Ceiling does
+        /// Builds "remaining/messages". length / MaxSmsChars is integer division, so Ceiling does
         /// nothing. With a limit of 70: 0 chars gives "70/1", 69 gives "1/1", 70 gives "0/1", 75
         /// gives "65/2" and 140 gives "0/2". MaxSmsChars of 0 throws here.
         /// </summary>
         public void GetSmsLengthTotalString()
         {
-            var strlenth = SmsMessage.Length;
-            double ColorC = Math.Ceiling((double)(strlenth / Settings.MaxSmsChars)) + 1;
-            var tailing = strlenth % Settings.MaxSmsChars;
+            var length = SmsMessage.Length;
+            double messageCount = Math.Ceiling((double)(length / Settings.MaxSmsChars)) + 1;
+            var tailing = length % Settings.MaxSmsChars;
             if (tailing == 0)
                 tailing = Settings.MaxSmsChars;
 
             double leftChar = Settings.MaxSmsChars - tailing;
-            if (ColorC == 1 && leftChar == 0)
+            if (messageCount == 1 && leftChar == 0)
                 leftChar = Settings.MaxSmsChars;
-            if (ColorC > 1 && leftChar == 0)
-                ColorC--;
-            SmsMessageStatus = string.Format("{1}/{0}", ColorC, leftChar);
+            if (messageCount > 1 && leftChar == 0)
+                messageCount--;
+            SmsMessageStatus = string.Format("{1}/{0}", messageCount, leftChar);
         }
 
         public void AddContact(string number)
