@@ -131,11 +131,10 @@ namespace LANDANIX.LyncSMS
                         Settings.RestUrl = item.Value;
                         break;
                     case "RestMethod":
-                        var restMethodStr = item.Value;
                         HttpMethod httpMethod;
                         // An unparsable method gives the enum default; SendRequest refuses
                         // HttpMethod.Undefined for REST sends.
-                        Enum.TryParse(restMethodStr, out httpMethod);
+                        Enum.TryParse(item.Value, out httpMethod);
                         Settings.RestMethod = httpMethod;
                         break;
                     // ReSharper disable once StringLiteralTypo
@@ -172,7 +171,7 @@ namespace LANDANIX.LyncSMS
         #endregion
 
         #region Request Methods
-        private void _bg_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        private void _bg_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Runs on the UI thread, so the loading overlay is hidden after every attempt, whether
             // it succeeded or failed.
@@ -195,7 +194,6 @@ namespace LANDANIX.LyncSMS
             // matches the type SendRequest validated.
             WebRequestType webServiceType = (WebRequestType)e.Argument;
             SendSMSResponse response = new SendSMSResponse();
-            // ReSharper disable once StringLiteralTypo
             ManualResetEvent.Reset();
 
             switch (webServiceType)
