@@ -43,21 +43,18 @@ namespace LANDANIX.LyncSMS.App
                     // neither prefix is ignored, and a repeated one overwrites the earlier value.
                     if (arg.StartsWith(contactsArg))
                     {
-                        // The prefix is known to start at index 0 here, so cuttOff is simply the
+                        // The prefix is known to start at index 0 here, so cutOff is simply the
                         // prefix length, 20 for "/contactId:Contacts=".
-                        int cuttOff = arg.IndexOf(contactsArg, StringComparison.Ordinal) + contactsArg.Length;
-                        string contact = arg.Substring(cuttOff);
-                        Params.Contacts = contact;
+                        int cutOff = arg.IndexOf(contactsArg, StringComparison.Ordinal) + contactsArg.Length;
+                        Params.Contacts = arg.Substring(cutOff);
                     }
 
                     if (arg.StartsWith(htmlFilepathArg))
                     {
-                        int cuttOff = arg.IndexOf(htmlFilepathArg, StringComparison.Ordinal) + htmlFilepathArg.Length;
-                        string filepach = "";
-                        filepach = arg.Substring(cuttOff);
+                        int cutOff = arg.IndexOf(htmlFilepathArg, StringComparison.Ordinal) + htmlFilepathArg.Length;
                         // Read by DefineVMModel in the MainWindow constructor, which runs after
                         // OnStartup because the window comes from StartupUri.
-                        Params.HtmlFile = filepach;
+                        Params.HtmlFile = arg.Substring(cutOff);
                     }
                 }
             }

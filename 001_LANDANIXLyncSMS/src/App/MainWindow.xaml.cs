@@ -69,10 +69,10 @@ namespace LANDANIX.LyncSMS.App
                 {
                     // The cast assumes the endpoint collection is a List<object>; any other
                     // collection type throws and lands in the catch below.
-                    var alContactInformation = (List<object>) contact.GetContactInformation(ContactInformationType.ContactEndpoints);
+                    var contactEndpoints = (List<object>) contact.GetContactInformation(ContactInformationType.ContactEndpoints);
                     // Only private-line endpoints are used; other numbers on the contact are
                     // skipped.
-                    foreach (var phone in alContactInformation.Cast<ContactEndpoint>().Where(phone => phone.Type == ContactEndpointType.PrivateLine))
+                    foreach (var phone in contactEndpoints.Cast<ContactEndpoint>().Where(phone => phone.Type == ContactEndpointType.PrivateLine))
                     {
                         _vm.AddContact(phone.DisplayName);
                     }
@@ -135,11 +135,10 @@ namespace LANDANIX.LyncSMS.App
                         int iEnd = html.IndexOf("\"", iStart, StringComparison.Ordinal);
                         // Line breaks inside the attribute value are dropped so that multi-line
                         // param lists still split cleanly on ','.
-                        string sComp_init = html.Substring(iStart, iEnd - iStart).Replace("\r\n", string.Empty);
-                        string[] stringSeparators2 = new[] { "," };
-                        string[] sComp_init_split = sComp_init.Split(stringSeparators2, StringSplitOptions.None);
+                        string initParams = html.Substring(iStart, iEnd - iStart).Replace("\r\n", string.Empty);
+                        string[] initParamsSplit = initParams.Split(new[] { "," }, StringSplitOptions.None);
                         Dictionary<string, string> settingsDictionary =
-                            sComp_init_split.ToDictionary(item => item.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries)[0].Trim(), item => item.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries)[1].Trim());
+                            initParamsSplit.ToDictionary(item => item.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries)[0].Trim(), item => item.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries)[1].Trim());
 
                         _vm = new MainViewModel(settingsDictionary);
 
