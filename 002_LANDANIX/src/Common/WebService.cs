@@ -12,7 +12,7 @@ namespace LANDANIX.Common
     public class WebService
     {
         #region Events
-        public delegate void ServiceResponseEventHandler(bool success, string respose);
+        public delegate void ServiceResponseEventHandler(bool success, string response);
         public event ServiceResponseEventHandler ServiceResponseEvent;
         #endregion
 

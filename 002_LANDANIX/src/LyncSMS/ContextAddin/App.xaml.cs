@@ -15,7 +15,7 @@ namespace LANDANIX.LyncSMS.ContextAddin
             Startup += Application_Startup;
             Exit += Application_Exit;
             UnhandledException += Application_UnhandledException;
-            bool success = WebRequest.RegisterPrefix("http://", WebRequestCreator.ClientHttp);
+            WebRequest.RegisterPrefix("http://", WebRequestCreator.ClientHttp);
             InitializeComponent();
         }
 

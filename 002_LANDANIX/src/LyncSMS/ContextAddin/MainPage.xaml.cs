@@ -25,10 +25,10 @@ namespace LANDANIX.LyncSMS.ContextAddin
         /// Reads the add-in settings from the init parameters, then fills the phone list with the
         /// mobile numbers of the other people in the hosting conversation.
         /// </summary>
-        public MainPage(IDictionary<string, string> _settings)
+        public MainPage(IDictionary<string, string> settings)
         {
             InitializeComponent();
-            _vm = new MainViewModel(_settings);
+            _vm = new MainViewModel(settings);
             DataContext = _vm;
             btnSend.Content = _vm.Settings.SendButtonText;
             btnClear.Content = _vm.Settings.ClearButtonText;
